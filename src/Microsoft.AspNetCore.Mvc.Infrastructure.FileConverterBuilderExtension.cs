@@ -72,10 +72,10 @@ namespace Evrerel.ImportExport.Parser
             {
                 // Only the first worksheet is read; other sheets are ignored.
                 var worksheet = p.Workbook.Worksheets[0];
-                // Dimension covers the used range, so columnNums and rowNums count from column and
-                // row 1 up to the last used cell, not just the filled ones.
-                int columnNums = worksheet.Dimension.Columns;
-                int rowNums = worksheet.Dimension.Rows;
+                // The end of the used range, so columnNums and rowNums count from column and row 1
+                // up to the last used cell, not just the filled ones.
+                int columnNums = worksheet.Dimension.End.Column;
+                int rowNums = worksheet.Dimension.End.Row;
                 if (rowNums >= 1)
                 {
                     Dictionary<int, string> titles = new Dictionary<int, string>();
@@ -95,8 +95,8 @@ namespace Evrerel.ImportExport.Parser
                     }
 
                     // Only runs when some column has a nonzero Index; each column at zero-based
-                    // Index k-1 takes its name from titles, so titles must hold a key for every
-                    // index looked up or the lookup throws.
+                    // Index k-1 takes its name from the title of sheet column k, so titles must
+                    // hold a key for every index looked up or the lookup throws.
                     if (columns != null && columns.Any(f => f.Column.Index > 0))
                     {
                         for (int k = 1; k <= columns.Count; k++)
@@ -104,7 +104,7 @@ namespace Evrerel.ImportExport.Parser
                             var f = columns.FirstOrDefault(f => f.Column.Index == k - 1);
                             if (f != null)
                             {
-                                f.Column.ColumnName = titles[k - 1];
+                                f.Column.ColumnName = titles[k];
                             }
                         }
                     }
@@ -139,17 +139,16 @@ namespace Evrerel.ImportExport.Parser
             using (ExcelPackage p = new ExcelPackage(stream))
             {
                 var worksheet = p.Workbook.Worksheets[0];
-                int nCl = worksheet.Dimension.Columns;
-                int nRow = worksheet.Dimension.Rows;
+                int nCl = worksheet.Dimension.End.Column;
+                int nRow = worksheet.Dimension.End.Row;
 
                 if (nRow >= 1)
                 {
                     foreach (var items in errorRows)
                     {
-                        // The sheet row written to is one less than the key, so keys must be
-                        // counted one higher than the sheet row; a key of 1 would address row 0,
-                        // and every note lands in the first column past the used range.
-                        var cell = worksheet.Cells[items.Key - 1, nCl + 1];
+                        // The key is the sheet row, as Parse reports it, and every note lands in
+                        // the first column past the used range.
+                        var cell = worksheet.Cells[items.Key, nCl + 1];
                         cell.Value = items.Value;
                         cell.Style.Font.Color.SetColor(Color.Red);
                     }
@@ -419,7 +418,7 @@ namespace Evrerel.ImportExport.Parser
                 worksheet.Cells[1, 1, 1, columnLen].AutoFilter = true;
 
                 //标题格式，默认使用： #B7DEE8
-                if (!ignoredControls.Any(c => c.BodyStyle != null))
+                if (!ignoredControls.Any(c => c.HeaderStyle != null))
                 {
                     Color headerColor = ColorTranslator.FromHtml("#B7DEE8");
                     worksheet.Cells[1, 1, 1, columnLen].Style.Fill.PatternType = OfficeOpenXml.Style.ExcelFillStyle.Solid;

@@ -46,14 +46,16 @@ namespace Evrerel.ImportExport.Tests
         [Fact]
         public void ParseReadsEachDataRowIntoCells()
         {
-            var stream = Workbook("A1", new object[] { "Name", "Qty" }, new object[] { "Apples", 12 }, new object[] { "Pears", 7 });
+            var stream = Workbook("A2", new object[] { "Name", "Qty" }, new object[] { "Apples", 12 }, new object[] { "Pears", 7 });
+            var columns = new List<FieldColumn> { new FieldColumn { FieldName = "name" }, new FieldColumn { FieldName = "qty", Column = new Column { Index = 1 } } };
 
-            var rows = parser.Parse(stream);
+            var rows = parser.Parse(stream, 2, 3, null, columns);
 
             Assert.Equal(2, rows.Count);
             var cell = rows[1].Cells[1];
-            Assert.Equal(("Qty", 3, 2, (object)7.0), (cell.ColumnName, cell.Row, cell.Column, cell.Value));
+            Assert.Equal(("Qty", 4, 2, (object)7.0), (cell.ColumnName, cell.Row, cell.Column, cell.Value));
             Assert.Equal(new object[] { "Name", "Apples" }, new[] { rows[0].Cells[0].ColumnName, rows[0].Cells[0].Value });
+            Assert.Equal(new[] { "Name", "Qty" }, columns.Select(c => c.Column.ColumnName));
         }
 
         [Fact]
@@ -67,13 +69,13 @@ namespace Evrerel.ImportExport.Tests
         [Fact]
         public void ToErrorFileWritesEachMessageInRedPastTheUsedRange()
         {
-            var stream = Workbook("A1", new object[] { "Name", "Qty" }, new object[] { "Apples", 12 });
+            var stream = Workbook("B1", new object[] { "Name", "Qty" }, new object[] { "Apples", 12 });
 
             var sheet = FirstSheet(parser.ToErrorFile(stream, new Dictionary<int, string> { { 2, "bad" } }));
 
-            var cell = sheet.Cells[1, 3, 3, 3].Single(c => c.Value != null);
-            Assert.Equal("bad", cell.Value);
-            Assert.Equal("FFFF0000", cell.Style.Font.Color.Rgb);
+            Assert.Equal(12.0, sheet.Cells["C2"].Value);
+            Assert.Equal("bad", sheet.Cells["D2"].Value);
+            Assert.Equal("FFFF0000", sheet.Cells["D2"].Style.Font.Color.Rgb);
         }
 
         public class Item
@@ -100,7 +102,7 @@ namespace Evrerel.ImportExport.Tests
             };
             var columns = new List<ExportColumn>
             {
-                new ExportColumn { FieldName = "Name", FieldType = typeof(string) },
+                new ExportColumn { FieldName = "Name", FieldType = typeof(string), HeaderStyle = new ExportStyle { BackgroundColor = "#FF0000" } },
                 new ExportColumn { FieldName = "Name", FieldType = typeof(string), Column = new Column { Ignore = true } },
                 new ExportColumn
                 {
@@ -123,6 +125,7 @@ namespace Evrerel.ImportExport.Tests
             Assert.Equal("yyyy-mm-dd HH:mm:ss", sheet.Cells[2, 3].Style.Numberformat.Format);
             Assert.Equal("SUM(B2:B3)", sheet.Cells[4, 2].Formula);
             Assert.Equal(1, sheet.Drawings.Count);
+            Assert.Equal("FFFF0000", sheet.Cells[1, 1].Style.Fill.BackgroundColor.Rgb);
         }
     }
 }
