@@ -73,9 +73,9 @@ namespace Evrerel.ImportExport.Parser
                 // Only the first worksheet is read; other sheets are ignored.
                 var worksheet = p.Workbook.Worksheets[0];
                 // The end of the used range, so columnNums and rowNums count from column and row 1
-                // up to the last used cell, not just the filled ones.
-                int columnNums = worksheet.Dimension.End.Column;
-                int rowNums = worksheet.Dimension.End.Row;
+                // up to the last used cell, not just the filled ones; an empty sheet gives no rows.
+                int columnNums = worksheet.Dimension?.End.Column ?? 0;
+                int rowNums = worksheet.Dimension?.End.Row ?? 0;
                 if (rowNums >= 1)
                 {
                     Dictionary<int, string> titles = new Dictionary<int, string>();
@@ -95,11 +95,11 @@ namespace Evrerel.ImportExport.Parser
                     }
 
                     // Only runs when some column has a nonzero Index; each column at zero-based
-                    // Index k-1 takes its name from the title of sheet column k, so titles must
-                    // hold a key for every index looked up or the lookup throws.
+                    // Index k-1 takes its name from the title of sheet column k; a column whose
+                    // Index lies past the used range keeps its name.
                     if (columns != null && columns.Any(f => f.Column.Index > 0))
                     {
-                        for (int k = 1; k <= columns.Count; k++)
+                        for (int k = 1; k <= columnNums; k++)
                         {
                             var f = columns.FirstOrDefault(f => f.Column.Index == k - 1);
                             if (f != null)
@@ -139,8 +139,8 @@ namespace Evrerel.ImportExport.Parser
             using (ExcelPackage p = new ExcelPackage(stream))
             {
                 var worksheet = p.Workbook.Worksheets[0];
-                int nCl = worksheet.Dimension.End.Column;
-                int nRow = worksheet.Dimension.End.Row;
+                int nCl = worksheet.Dimension?.End.Column ?? 0;
+                int nRow = worksheet.Dimension?.End.Row ?? 0;
 
                 if (nRow >= 1)
                 {
@@ -263,7 +263,7 @@ namespace Evrerel.ImportExport.Parser
                                     if (image != null)
                                     {
                                         //添加图片
-                                        var pic = worksheet.Drawings.AddPicture("pic" + currentRow.ToString() + colIndex.ToString(), image);
+                                        var pic = worksheet.Drawings.AddPicture("pic" + currentRow.ToString() + "_" + colIndex.ToString(), image);
                                         pic.From.Column = colIndex - 1;
                                         pic.From.Row = currentRow - 1;
                                         int width = pic.Image.Width;
@@ -348,16 +348,16 @@ namespace Evrerel.ImportExport.Parser
                                     case FunctionType.ShowText:
                                         footerRange.Value = footer.Text;
                                         break;
-                                    case FunctionType.SUM:
+                                    case FunctionType.SUM when currentRow > 2:
                                         // The range runs from row 2 to the last data row, e.g. 10
-                                        // items give rows 2 to 11; with no items it becomes rows 2
-                                        // to 1.
+                                        // items give rows 2 to 11; with no items there is no range
+                                        // and formula footers stay empty.
                                         footerRange.Formula = string.Format("SUM({0})", new ExcelAddress(2, nFooter, currentRow - 1, nFooter).Address);
                                         break;
-                                    case FunctionType.AVERAGE:
+                                    case FunctionType.AVERAGE when currentRow > 2:
                                         footerRange.Formula = string.Format("AVERAGE({0})", new ExcelAddress(2, nFooter, currentRow - 1, nFooter).Address);
                                         break;
-                                    case FunctionType.COUNT:
+                                    case FunctionType.COUNT when currentRow > 2:
                                         // COUNT footers use COUNTA, so text cells are counted as
                                         // well as numbers.
                                         footerRange.Formula = string.Format("COUNTA({0})", new ExcelAddress(2, nFooter, currentRow - 1, nFooter).Address);

@@ -46,8 +46,8 @@ namespace Evrerel.ImportExport.Tests
         [Fact]
         public void ParseReadsEachDataRowIntoCells()
         {
-            var stream = Workbook("A2", new object[] { "Name", "Qty" }, new object[] { "Apples", 12 }, new object[] { "Pears", 7 });
-            var columns = new List<FieldColumn> { new FieldColumn { FieldName = "name" }, new FieldColumn { FieldName = "qty", Column = new Column { Index = 1 } } };
+            var stream = Workbook("A2", new object[] { "Name", "Qty", "Price" }, new object[] { "Apples", 12, 2 }, new object[] { "Pears", 7, 3 });
+            var columns = new List<FieldColumn> { new FieldColumn { FieldName = "name" }, new FieldColumn { FieldName = "price", Column = new Column { Index = 2 } } };
 
             var rows = parser.Parse(stream, 2, 3, null, columns);
 
@@ -55,7 +55,8 @@ namespace Evrerel.ImportExport.Tests
             var cell = rows[1].Cells[1];
             Assert.Equal(("Qty", 4, 2, (object)7.0), (cell.ColumnName, cell.Row, cell.Column, cell.Value));
             Assert.Equal(new object[] { "Name", "Apples" }, new[] { rows[0].Cells[0].ColumnName, rows[0].Cells[0].Value });
-            Assert.Equal(new[] { "Name", "Qty" }, columns.Select(c => c.Column.ColumnName));
+            Assert.Equal(new[] { "Name", "Price" }, columns.Select(c => c.Column.ColumnName));
+            Assert.Empty(parser.Parse(Workbook("A1")));
         }
 
         [Fact]
@@ -76,6 +77,7 @@ namespace Evrerel.ImportExport.Tests
             Assert.Equal(12.0, sheet.Cells["C2"].Value);
             Assert.Equal("bad", sheet.Cells["D2"].Value);
             Assert.Equal("FFFF0000", sheet.Cells["D2"].Style.Font.Color.Rgb);
+            Assert.Null(FirstSheet(parser.ToErrorFile(Workbook("A1"), new Dictionary<int, string> { { 2, "bad" } })).Dimension);
         }
 
         public class Item
