@@ -203,14 +203,14 @@ namespace Evrerel.ImportExport.Parser
                 var worksheet = package.Workbook.Worksheets.Add(name);
 
                 //将要导入的列，赋值至导入库
-                var ignoredControls = columns.Where(f => !f.Column.Ignore).ToList();
-                int columnLen = ignoredControls.Count();
+                var exportColumns = columns.Where(f => !f.Column.Ignore).ToList();
+                int columnLen = exportColumns.Count();
 
                 //LIST 头列
                 int currentRow = 1;
                 for (int colIndex = 1; colIndex <= columnLen; colIndex++)
                 {
-                    var column = ignoredControls[colIndex - 1];
+                    var column = exportColumns[colIndex - 1];
 
                     // The header text falls back to the field name when no column name is set.
                     worksheet.Cells[currentRow, colIndex].Value = string.IsNullOrWhiteSpace(column.Column.ColumnName) ? column.FieldName : column.Column.ColumnName;
@@ -244,7 +244,7 @@ namespace Evrerel.ImportExport.Parser
 
                     while (colIndex <= columnLen)
                     {
-                        var column = ignoredControls[colIndex - 1];
+                        var column = exportColumns[colIndex - 1];
                         var type = column.FieldType;
                         object controlValue = column.GetValue(data);
                         // A null value leaves the cell empty and also skips the body style for
@@ -328,13 +328,13 @@ namespace Evrerel.ImportExport.Parser
                     currentRow++;
                 }
 
-                if (ignoredControls.Any(f => f.Footers != null))
+                if (exportColumns.Any(f => f.Footers != null))
                 {
                     for (int j = 0; j < columnLen; j++)
                     {
-                        var nFooter = j + 1;
+                        var colIndex = j + 1;
 
-                        var column = ignoredControls[j];
+                        var column = exportColumns[j];
                         if (column.Footers != null)
                         {
                             // Each footer of a column takes its own row, so a column with three
@@ -352,15 +352,15 @@ namespace Evrerel.ImportExport.Parser
                                         // The range runs from row 2 to the last data row, e.g. 10
                                         // items give rows 2 to 11; with no items there is no range
                                         // and formula footers stay empty.
-                                        footerRange.Formula = string.Format("SUM({0})", new ExcelAddress(2, nFooter, currentRow - 1, nFooter).Address);
+                                        footerRange.Formula = string.Format("SUM({0})", new ExcelAddress(2, colIndex, currentRow - 1, colIndex).Address);
                                         break;
                                     case FunctionType.AVERAGE when currentRow > 2:
-                                        footerRange.Formula = string.Format("AVERAGE({0})", new ExcelAddress(2, nFooter, currentRow - 1, nFooter).Address);
+                                        footerRange.Formula = string.Format("AVERAGE({0})", new ExcelAddress(2, colIndex, currentRow - 1, colIndex).Address);
                                         break;
                                     case FunctionType.COUNT when currentRow > 2:
                                         // COUNT footers use COUNTA, so text cells are counted as
                                         // well as numbers.
-                                        footerRange.Formula = string.Format("COUNTA({0})", new ExcelAddress(2, nFooter, currentRow - 1, nFooter).Address);
+                                        footerRange.Formula = string.Format("COUNTA({0})", new ExcelAddress(2, colIndex, currentRow - 1, colIndex).Address);
                                         break;
                                     default:
                                         break;
@@ -393,7 +393,7 @@ namespace Evrerel.ImportExport.Parser
                 //自动宽度
                 for (int colIndex = 1; colIndex <= columnLen; colIndex++)
                 {
-                    var control = ignoredControls[colIndex - 1];
+                    var control = exportColumns[colIndex - 1];
                     // A width of 0 means fit to content between 5 and 200; picture columns keep
                     // the width set when the picture was added.
                     if (control.Width == 0)
@@ -418,7 +418,7 @@ namespace Evrerel.ImportExport.Parser
                 worksheet.Cells[1, 1, 1, columnLen].AutoFilter = true;
 
                 //标题格式，默认使用： #B7DEE8
-                if (!ignoredControls.Any(c => c.HeaderStyle != null))
+                if (!exportColumns.Any(c => c.HeaderStyle != null))
                 {
                     Color headerColor = ColorTranslator.FromHtml("#B7DEE8");
                     worksheet.Cells[1, 1, 1, columnLen].Style.Fill.PatternType = OfficeOpenXml.Style.ExcelFillStyle.Solid;
