@@ -154,9 +154,9 @@ namespace Evrerel.ImportExport.Parser
                     }
                 }
 
-                var headers = new MemoryStream();
-                p.SaveAs(headers);
-                return headers.ToArray();
+                var output = new MemoryStream();
+                p.SaveAs(output);
+                return output.ToArray();
             }
         }
 
